@@ -123,19 +123,20 @@ namespace H2Client.Adapters
         {
             // Status is cast directly from the numeric code, header values are boxed to object for
             // PuppeteerSharp's dictionary, and ContentType defaults to text/plain. BodyBytes takes
-            // precedence over Body and is sent as a Base64 string; otherwise Body is used, or an
-            // empty string when both are null.
+            // precedence over Body and goes to BodyData, which sends the bytes as they are;
+            // otherwise Body is used, or an empty string when both are null.
             var puppeteerResponse = new PuppeteerSharp.ResponseData
             {
                 Status = (System.Net.HttpStatusCode)response.Status,
                 Headers = response.Headers != null
                     ? response.Headers.ToDictionary(kvp => kvp.Key, kvp => (object)kvp.Value)
                     : new Dictionary<string, object>(),
-                ContentType = response.ContentType ?? "text/plain",
-                Body = response.BodyBytes != null
-                    ? System.Convert.ToBase64String(response.BodyBytes)
-                    : response.Body ?? string.Empty
+                ContentType = response.ContentType ?? "text/plain"
             };
+            if (response.BodyBytes != null)
+                puppeteerResponse.BodyData = response.BodyBytes;
+            else
+                puppeteerResponse.Body = response.Body ?? string.Empty;
 
             await _puppeteerRequest.RespondAsync(puppeteerResponse);
         }
