@@ -49,7 +49,7 @@ public class CoreSystemClassifierTests
     {
         Assert.Equal(Failed, Classify("{\"conversationId\":\"12-34\"}").Output);
         Assert.Equal(Failed, Classify(Request(SystemEvent(), key: new byte[16])).Output);
-        Assert.Equal(Failed, Classify(Request(SystemEvent()).Replace(Convert.ToBase64String(Key), "not base64!")).Output);
+        Assert.Equal(Failed, Classify(Request(SystemEvent()).Replace("\"conversationKey\":\"", "\"conversationKey\":\"!")).Output);
         Assert.Equal(Failed, Classify(Request(SystemEvent(sender: "56"), senderId: "56")).Output);
         Assert.Equal((2, ""), Classify(Request(SystemEvent()), Programs.Core, "extra"));
     }
