@@ -62,13 +62,16 @@ public class CodecWorkerTests
     }
 
     [Fact]
-    public void W1_FolderWithoutTheCore_GivesStartupError()
+    public void W1_FolderWithoutTheCoreOrMissing_GivesStartupError()
     {
         var empty = Directory.CreateTempSubdirectory().FullName;
-        using var process = Programs.Start("003_part", "CodecWorker.dll", empty);
-        Assert.Equal("{\"kind\":\"error\",\"protocol\":1,\"error\":{\"code\":\"E_STARTUP\"}}", process.StandardOutput.ReadLine());
-        process.WaitForExit();
-        Assert.Equal(1, process.ExitCode);
+        foreach (var folder in new[] { empty, Path.Combine(empty, "missing") })
+        {
+            using var process = Programs.Start("003_part", "CodecWorker.dll", folder);
+            Assert.Equal("{\"kind\":\"error\",\"protocol\":1,\"error\":{\"code\":\"E_STARTUP\"}}", process.StandardOutput.ReadLine());
+            process.WaitForExit();
+            Assert.Equal(1, process.ExitCode);
+        }
     }
 
     [Fact]

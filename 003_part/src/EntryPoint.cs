@@ -20,8 +20,7 @@ public static class EntryPoint
             // Returning null lets the load fail.
             return File.Exists(path) ? context.LoadFromAssemblyPath(path) : null;
         };
-        Directory.SetCurrentDirectory(module);
-        try { Run(); }
+        try { Directory.SetCurrentDirectory(module); Run(); }
         catch
         {
             using var stdout = Console.OpenStandardOutput();
