@@ -7,7 +7,7 @@ using Xunit;
 /// <summary>The worker as a child process, one request line and one reply line at a time.</summary>
 sealed class Worker : IDisposable
 {
-    public readonly Process Process = Programs.Start("003_part", "CodecWorker.dll", Programs.Core);
+    public readonly Process Process = Programs.Start("CodecWorker", "CodecWorker.dll", Programs.Core);
     public readonly string? Ready;
     int next;
     public Worker() => Ready = Process.StandardOutput.ReadLine();
@@ -55,7 +55,7 @@ public class CodecWorkerTests
     {
         using var worker = new Worker();
         Assert.Equal("{\"kind\":\"ready\",\"protocol\":1}", worker.Ready);
-        using var relative = Programs.Start("003_part", "CodecWorker.dll", "core");
+        using var relative = Programs.Start("CodecWorker", "CodecWorker.dll", "core");
         Assert.Equal("", relative.StandardOutput.ReadToEnd());
         relative.WaitForExit();
         Assert.Equal(2, relative.ExitCode);
@@ -67,7 +67,7 @@ public class CodecWorkerTests
         var empty = Directory.CreateTempSubdirectory().FullName;
         foreach (var folder in new[] { empty, Path.Combine(empty, "missing") })
         {
-            using var process = Programs.Start("003_part", "CodecWorker.dll", folder);
+            using var process = Programs.Start("CodecWorker", "CodecWorker.dll", folder);
             Assert.Equal("{\"kind\":\"error\",\"protocol\":1,\"error\":{\"code\":\"E_STARTUP\"}}", process.StandardOutput.ReadLine());
             process.WaitForExit();
             Assert.Equal(1, process.ExitCode);

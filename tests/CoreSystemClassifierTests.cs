@@ -9,7 +9,7 @@ public class CoreSystemClassifierTests
 
     static (int Exit, string Output) Classify(string request, params string[] args)
     {
-        using var process = Programs.Start("002_part", "CoreSystemClassifier.dll", args.Length == 0 ? [Programs.Core] : args);
+        using var process = Programs.Start("CoreSystemClassifier", "CoreSystemClassifier.dll", args.Length == 0 ? [Programs.Core] : args);
         process.StandardInput.Write(request); process.StandardInput.Close();
         var output = process.StandardOutput.ReadToEnd().Trim();
         process.WaitForExit();
