@@ -265,11 +265,11 @@ public static class CodecWorker {
         // An oversized line gets E_INPUT_LIMIT without parsing; request stays null, so nothing is
         // echoed.
         if(oversized) throw new Fault("E_INPUT_LIMIT");
-        var data=line.ToArray(); doc=JsonDocument.Parse(data); request=doc.RootElement;
-        var data2=await Handle(doc.RootElement);
+        doc=JsonDocument.Parse(line.ToArray()); request=doc.RootElement;
+        var result=await Handle(doc.RootElement);
         var r=doc.RootElement;
         // Handle has already validated id, owner, account and epoch, so these reads find them.
-        reply=new{id=r.GetProperty("id").GetString(),owner=r.GetProperty("owner").GetString(),account=r.GetProperty("account").GetString(),epoch=r.GetProperty("epoch").GetInt64(),ok=true,data=data2};
+        reply=new{id=r.GetProperty("id").GetString(),owner=r.GetProperty("owner").GetString(),account=r.GetProperty("account").GetString(),epoch=r.GetProperty("epoch").GetInt64(),ok=true,data=result};
         // Only a shutdown that succeeded stops the loop, since a failing one skips this line.
         stop=r.GetProperty("op").GetString()=="shutdown";
       } catch(Fault e) {
@@ -305,7 +305,7 @@ public static class CodecWorker {
       foreach(var e in Entries.Values) await Clear(e); Entries.Clear();
       CryptographicOperations.ZeroMemory(buffer);
       }
-    } finally { if (line != null) line.Dispose(); }
+    } finally { line.Dispose(); }
   }
   /// <summary>
   /// Validates the request envelope, then dispatches on op. The epoch check comes before any op:
@@ -315,41 +315,40 @@ public static class CodecWorker {
   private static async Task<object> Handle(JsonElement request) {
     Unique(request);
     var id=Str(request,"id",64);
-    var ownerText=Str(request,"owner");
-    var username=Str(request,"account");
+    var owner=Str(request,"owner");
+    var account=Str(request,"account");
     var op=Str(request,"op",40);
     long epoch=0;
     if(!request.TryGetProperty("epoch",out var epochJson)||epochJson.ValueKind!=JsonValueKind.Number||!epochJson.TryGetInt64(out epoch)||epoch<1||epoch>MaxEpoch) Fail("E_INPUT");
     if(!request.TryGetProperty("payload",out var p)||p.ValueKind!=JsonValueKind.Object) Fail("E_INPUT");
     Unique(p);
-    var key=(ownerText,username);
-    Entries.TryGetValue(key,out var old); Epochs.TryGetValue(key,out long highest);
+    var key=(owner,account);
+    Entries.TryGetValue(key,out var session); Epochs.TryGetValue(key,out long highest);
     if(epoch<highest) Fail("E_STALE");
     // shutdown clears every account, not only the one named, and leaves Epochs as they are.
     if(op=="shutdown"){ foreach(var e in Entries.Values) await Clear(e); Entries.Clear(); return new{ok=true}; }
     // close records its epoch even when no session exists, so later requests at lower epochs fail
     // E_STALE.
-    if(op=="close"){ if(old!=null)await Clear(old); Entries.Remove(key); Epochs[key]=epoch; return new{ok=true}; }
+    if(op=="close"){ if(session!=null)await Clear(session); Entries.Remove(key); Epochs[key]=epoch; return new{ok=true}; }
     if(op=="init"){
       // A second init at the same epoch is refused; a higher epoch replaces the existing session.
-      if(epoch==highest && highest!=0) Fail(old==null?"E_CLOSED":"E_ALREADY_INITIALIZED");
+      if(epoch==highest && highest!=0) Fail(session==null?"E_CLOSED":"E_ALREADY_INITIALIZED");
       string uid=Digits(p,"userId"); string ver=Digits(p,"signingKeyVersion");
       if(!long.TryParse(ver,out long version)||version<0) Fail("E_INPUT");
       // identity is 64 bytes: the first 32 are the encryption scalar and the last 32 the signing
       // scalar.
       byte[] raw=B64(p,"identity",64); byte[] encPub=null,signPub=null,enc=null,sign=null; Entry next=null;
       try {
-      var idp=Public(p,"identityPublicKey");
-      var sigp=Public(p,"signingPublicKey");
-      encPub=idp; signPub=sigp; enc=raw.Take(32).ToArray(); sign=raw.Skip(32).ToArray();
-      byte[] encprv=enc, signprv=sign;
+      encPub=Public(p,"identityPublicKey");
+      signPub=Public(p,"signingPublicKey");
+      enc=raw.Take(32).ToArray(); sign=raw.Skip(32).ToArray();
       // Pair fails with E_BINDING unless each scalar yields the matching supplied public key.
-      var identity=new IdentityKeys{Version=version,EncryptionKeyPair=Pair(encprv,idp),SigningKeyPair=Pair(signprv,sigp)};
+      var identity=new IdentityKeys{Version=version,EncryptionKeyPair=Pair(enc,encPub),SigningKeyPair=Pair(sign,signPub)};
       var crypto=new P256CryptoService(); var store=new KeyStore(crypto);
       await store.SaveIdentityKeysAsync(uid,identity);
       // Up to this point the old session is untouched, so an earlier failure leaves it in place.
       next=new Entry{Epoch=epoch,Uid=uid,Crypto=crypto,Store=store,Codec=new MessageCrypto(crypto,store)};
-      if(old!=null){await Clear(old);}
+      if(session!=null){await Clear(session);}
       var pub=new UserPublicKey{UserId=uid,Version=version,PublicKey=identity.EncryptionKeyPair.PublicKey,SigningPublicKey=identity.SigningKeyPair.PublicKey};
       // SelfSigner is kept for conflict checks in PutSigners; it is cached in the store but not
       // added to Signers.
@@ -360,9 +359,9 @@ public static class CodecWorker {
     }
     // The remaining ops need a live session at exactly its init epoch; a higher epoch fails
     // E_SCOPE rather than replacing it.
-    if(old==null) Fail(epoch==highest&&highest!=0?"E_CLOSED":"E_NOT_INITIALIZED"); if(epoch!=old.Epoch) Fail("E_SCOPE");
-    if(op=="put_signing_keys") return await PutSigners(old,p);
-    if(op=="decode_signed_plain") return await DecodeSignedPlain(old,p);
+    if(session==null) Fail(epoch==highest&&highest!=0?"E_CLOSED":"E_NOT_INITIALIZED"); if(epoch!=session.Epoch) Fail("E_SCOPE");
+    if(op=="put_signing_keys") return await PutSigners(session,p);
+    if(op=="decode_signed_plain") return await DecodeSignedPlain(session,p);
     // put_conversation_key and encode both need conversationId; an unknown op can fail E_INPUT
     // here or below.
     var conv=Str(p,"conversationId",256);
@@ -370,19 +369,19 @@ public static class CodecWorker {
       // The key is stored only when verified is the literal true.
       if(!p.TryGetProperty("verified",out var verified)||verified.ValueKind!=JsonValueKind.True) Fail("E_UNVERIFIED");
       string ver=Digits(p,"conversationKeyVersion"); if(!long.TryParse(ver,out long version)||version<0) Fail("E_INPUT");
-      byte[] resource=B64(p,"key",32);
+      byte[] conversationKey=B64(p,"key",32);
       try {
       // Only a fingerprint is kept in memory. With version 3 stored, sending 2 gives E_STALE_KEY,
       // 3 with a different key gives E_KEY_CONFLICT, and 3 with the same key or 4 overwrites.
-      string hex=Convert.ToHexString(SHA256.HashData(resource));
-      if(old.Keys.TryGetValue(conv,out var prev)) {
+      string hex=Convert.ToHexString(SHA256.HashData(conversationKey));
+      if(session.Keys.TryGetValue(conv,out var prev)) {
         if(version<prev.Version) Fail("E_STALE_KEY");
         if(version==prev.Version && hex!=prev.Hex) Fail("E_KEY_CONFLICT");
       }
-      await old.Store.SaveConversationKeyAsync(new ConversationKey{ConversationId=conv,Version=version,Key=Convert.ToBase64String(resource)});
-      old.Keys[conv]=(version,hex);
+      await session.Store.SaveConversationKeyAsync(new ConversationKey{ConversationId=conv,Version=version,Key=Convert.ToBase64String(conversationKey)});
+      session.Keys[conv]=(version,hex);
       return new{ok=true};
-      } finally { CryptographicOperations.ZeroMemory(resource); }
+      } finally { CryptographicOperations.ZeroMemory(conversationKey); }
     }
     if(op!="encode") Fail("E_INPUT");
     string mode=Str(p,"mode",20),messageId=Str(p,"messageId",64);
@@ -393,14 +392,14 @@ public static class CodecWorker {
     // control characters.
     string text=textElement.GetString();if(string.IsNullOrEmpty(text))Fail("E_INPUT");
     if(mode!="plain"&&mode!="encrypted")Fail("E_MODE");
-    bool hasKey=old.Keys.TryGetValue(conv,out var encKey);
+    bool hasKey=session.Keys.TryGetValue(conv,out var encKey);
     // Mode must match key state: encrypted needs a stored conversation key, and plain is refused
     // once one exists.
     if(mode=="encrypted"&&!hasKey)Fail("E_KEY_MISSING");if(mode=="plain"&&hasKey)Fail("E_MODE");
-    var message=new Message{MessageId=messageId,ConversationId=conv,SenderId=old.Uid,Text=text};
+    var message=new Message{MessageId=messageId,ConversationId=conv,SenderId=session.Uid,Text=text};
     var encoded=mode=="encrypted"
-      ?await old.Codec.EncryptAndEncodeMessageAsync(conv,message,old.Uid)
-      :await old.Codec.EncodeUnencryptedMessageAsync(conv,message,old.Uid);
+      ?await session.Codec.EncryptAndEncodeMessageAsync(conv,message,session.Uid)
+      :await session.Codec.EncodeUnencryptedMessageAsync(conv,message,session.Uid);
     // The codec's output must carry the requested message and conversation ids.
     if(encoded.MessageId!=messageId||encoded.ConversationId!=conv)Fail("E_SCOPE");
     var response=new Dictionary<string,object?>{
@@ -539,9 +538,9 @@ public static class CodecWorker {
       [1]=11,[2]=11,[3]=11,[5]=15});
     // Read from field 9: 1 is the signature text, 2 the signer key version, 3 the signature
     // scheme, and 5 the list of (user, version) pairs.
-    string b64=Text(Required(ext,1),128), signer=Text(Required(ext,2),30), signatureType=Text(Required(ext,3),30);
+    string b64=Text(Required(ext,1),128), signerVersionText=Text(Required(ext,2),30), signatureType=Text(Required(ext,3),30);
     if (signatureType != XChatSignatureVersion.CurrentText) Fail("E_UNSUPPORTED_EVENT");
-    if (!long.TryParse(signer, out long signerVersion) || signerVersion<0) Fail("E_VERIFY");
+    if (!long.TryParse(signerVersionText, out long signerVersion) || signerVersion<0) Fail("E_VERIFY");
     var signatures=Required(ext,5).GetList(); if(signatures.Count>512) Fail("E_INPUT_LIMIT");
     int matching=0;
     foreach (var item in signatures) {
@@ -550,7 +549,7 @@ public static class CodecWorker {
       var s=Fields(pair,new Dictionary<int,int>{[1]=11,[2]=11});
       // Exactly one pair must name the sender at the signing version; zero or two matches fail
       // E_VERIFY.
-      if (Text(Required(s,1),30)==sender && Text(Required(s,2),30)==signer) matching++;
+      if (Text(Required(s,1),30)==sender && Text(Required(s,2),30)==signerVersionText) matching++;
     }
     if (matching!=1) Fail("E_VERIFY");
     // The key must have been registered by put_signing_keys; SelfSigner is not consulted.
@@ -571,8 +570,8 @@ public static class CodecWorker {
     if (!long.TryParse(ts,out long timestamp) || timestamp<0) Fail("E_UNSUPPORTED_EVENT");
     // The whole original event goes to the codec, whose result must match the verified ids and
     // sender and be text.
-    var detached=await entry.Codec.DecryptEncodedMessageEventAsync(conv,Convert.ToBase64String(raw));
-    if(detached==null || detached.MessageId!=messageId || detached.ConversationId!=conv || detached.SenderId!=sender || detached.Text==null || detached.Type!=MessageType.Text) Fail("E_UNSUPPORTED_EVENT");
-    return new {@event=new{type="message",id=messageId,senderId=sender,conversationId=conv,createdAtMsec=ts,content=new{contentType="text",text=detached.Text},verified=true},protocolModeProof="signed_plain",timestampProvenance="server_metadata_not_in_signature"};
+    var decoded=await entry.Codec.DecryptEncodedMessageEventAsync(conv,Convert.ToBase64String(raw));
+    if(decoded==null || decoded.MessageId!=messageId || decoded.ConversationId!=conv || decoded.SenderId!=sender || decoded.Text==null || decoded.Type!=MessageType.Text) Fail("E_UNSUPPORTED_EVENT");
+    return new {@event=new{type="message",id=messageId,senderId=sender,conversationId=conv,createdAtMsec=ts,content=new{contentType="text",text=decoded.Text},verified=true},protocolModeProof="signed_plain",timestampProvenance="server_metadata_not_in_signature"};
   }
 }
