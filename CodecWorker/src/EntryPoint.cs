@@ -13,14 +13,14 @@ public static class EntryPoint
     {
         // Any other argument shape exits with code 2, writing nothing.
         if (args.Length != 1 || !Path.IsPathFullyQualified(args[0])) Environment.Exit(2);
-        string module = args[0];
+        string coreDir = args[0];
         AssemblyLoadContext.Default.Resolving += (context, name) =>
         {
-            string path = Path.Combine(module, name.Name + ".dll");
+            string path = Path.Combine(coreDir, name.Name + ".dll");
             // Returning null lets the load fail.
             return File.Exists(path) ? context.LoadFromAssemblyPath(path) : null;
         };
-        try { Directory.SetCurrentDirectory(module); Run(); }
+        try { Directory.SetCurrentDirectory(coreDir); Run(); }
         catch
         {
             using var stdout = Console.OpenStandardOutput();

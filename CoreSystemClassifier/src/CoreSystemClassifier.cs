@@ -35,7 +35,7 @@ internal class CoreSystemClassifier
     /// Accepts exactly two distinct unsigned 64-bit ids split on ':' or '-', returning them joined
     /// by '-': "12:34" and "12-34" both give "12-34", while "12:12" or "12:34-56" throw.
     /// </summary>
-    private static string PathId(string value)
+    private static string ConversationScope(string value)
     {
         var parts = value.Split(new[] { ':', '-' });
         if (parts.Length != 2 || parts[0] == parts[1] ||
@@ -58,7 +58,7 @@ internal class CoreSystemClassifier
             keyVersion <= 0 || messageId.Length == 0 || senderId.Length == 0)
             throw new ArgumentException();
 
-        var scope = PathId(conversationId);
+        var scope = ConversationScope(conversationId);
         var participants = scope.Split('-');
         // The sender must be one of the two conversation participants.
         if (senderId != participants[0] && senderId != participants[1]) throw new ArgumentException();
@@ -75,12 +75,12 @@ internal class CoreSystemClassifier
         var service = new MessageCrypto(crypto, keys);
         // The outer id is compared first, so a mismatched event yields reason "scope" without
         // being decrypted.
-        var outerScope = PathId(service.ExtractConversationIdFromEvent(encoded));
+        var outerScope = ConversationScope(service.ExtractConversationIdFromEvent(encoded));
         if (outerScope != scope) { Console.WriteLine("{\"classified\":false,\"reason\":\"scope\"}"); return; }
 
         var decoded = service.DecryptEncodedMessageEventAsync(conversationId, encoded).GetAwaiter().GetResult();
         var ok = decoded != null &&
-            PathId(decoded.ConversationId) == scope &&
+            ConversationScope(decoded.ConversationId) == scope &&
             decoded.MessageId == messageId &&
             decoded.SenderId == senderId &&
             decoded.KeyVersion == keyVersion &&
