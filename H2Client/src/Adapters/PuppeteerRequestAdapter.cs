@@ -13,9 +13,6 @@ using IRequest = H2Client.Interfaces.IRequest;
 using IResponse = H2Client.Interfaces.IResponse;
 using ResponseData = H2Client.Interfaces.ResponseData;
 
-
-using System.Text.Json.Serialization;
-
 namespace H2Client.Adapters
 {
     /// <summary>
@@ -73,9 +70,7 @@ namespace H2Client.Adapters
 
         public async Task AbortAsync(string? errorCode = null)
         {
-            var puppeteerErrorCode = RequestAbortErrorCode.Failed;
-
-            await _puppeteerRequest.AbortAsync(puppeteerErrorCode);
+            await _puppeteerRequest.AbortAsync(RequestAbortErrorCode.Failed);
         }
 
         public async Task ContinueAsync(ContinueRequestOverrides? overrides = null)
@@ -87,7 +82,7 @@ namespace H2Client.Adapters
                 return;
             }
             // Only non-null override fields are copied, and the other payload fields stay unset.
-            Payload? payload = new Payload();
+            var payload = new Payload();
             if(overrides.Url!=null)
             {
                 payload.Url = overrides.Url;

@@ -12,8 +12,6 @@ using System.Text.Json;
 using H2Client.Interfaces;
 using IRequest = H2Client.Interfaces.IRequest;
 using IResponse = H2Client.Interfaces.IResponse;
-using System.Text.Json.Serialization;
-using System.Net;
 
 namespace H2Client.Adapters
 {
@@ -99,8 +97,6 @@ namespace H2Client.Adapters
         public string Content => _cachedText ?? string.Empty;
         public string? ErrorMessage => null;
 
-        
-
         public async Task<string> TextAsync()
         {
             // Later calls return the stored string without asking the browser again.
@@ -118,8 +114,7 @@ namespace H2Client.Adapters
 
             // The fetched bytes are stored before returning, so every later call returns this same
             // array instance.
-            var buffer = await _puppeteerResponse.BufferAsync();
-            _cachedBuffer = buffer;
+            _cachedBuffer = await _puppeteerResponse.BufferAsync();
             return _cachedBuffer;
         }
 

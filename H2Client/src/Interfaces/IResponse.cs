@@ -24,8 +24,8 @@ namespace H2Client.Interfaces
         bool FromServiceWorker { get; }
         string Protocol { get; }
         Dictionary<string, string> Cookies { get; }
-        public string Content { get; }
-        public string? ErrorMessage { get; }
+        string Content { get; }
+        string? ErrorMessage { get; }
 
         Task<string> TextAsync();
         Task<byte[]> BufferAsync();
