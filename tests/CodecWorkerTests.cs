@@ -51,7 +51,7 @@ public class CodecWorkerTests
     }
 
     [Fact]
-    public void W1_StartsWithReadyLine_AndRefusesARelativePath()
+    public void StartsWithReadyLine_AndRefusesARelativePath()
     {
         using var worker = new Worker();
         Assert.Equal("{\"kind\":\"ready\",\"protocol\":1}", worker.Ready);
@@ -62,7 +62,7 @@ public class CodecWorkerTests
     }
 
     [Fact]
-    public void W1_FolderWithoutTheCoreOrMissing_GivesStartupError()
+    public void FolderWithoutTheCoreOrMissing_GivesStartupError()
     {
         var empty = Directory.CreateTempSubdirectory().FullName;
         foreach (var folder in new[] { empty, Path.Combine(empty, "missing") })
@@ -75,7 +75,7 @@ public class CodecWorkerTests
     }
 
     [Fact]
-    public void W2_Init_EchoesTheRequestAndIsReady()
+    public void Init_EchoesTheRequestAndIsReady()
     {
         using var worker = new Worker();
         Assert.Equal("E_BINDING", Worker.Code(worker.Send("init", Init(NewKey().Point), epoch: 3)));
@@ -86,7 +86,7 @@ public class CodecWorkerTests
     }
 
     [Fact]
-    public void W2_Epochs_RefuseRepeatedStaleAndClosed()
+    public void Epochs_RefuseRepeatedStaleAndClosed()
     {
         using var worker = Started();
         Assert.Equal("E_ALREADY_INITIALIZED", Worker.Code(worker.Send("init", Init())));
@@ -98,7 +98,7 @@ public class CodecWorkerTests
     }
 
     [Fact]
-    public void W3_PutSigningKeys_StoresRowsAndRefusesConflicts()
+    public void PutSigningKeys_StoresRowsAndRefusesConflicts()
     {
         using var worker = Started();
         var reply = worker.Send("put_signing_keys", Signers(Signer("12", Sign.Point), Signer("34", Sign.Point)));
@@ -111,7 +111,7 @@ public class CodecWorkerTests
     }
 
     [Fact]
-    public void W4_PutConversationKey_KeepsVersionsInOrder()
+    public void PutConversationKey_KeepsVersionsInOrder()
     {
         using var worker = Started();
         Assert.True((bool)worker.Send("put_conversation_key", Key("3", 1))["ok"]!);
@@ -122,7 +122,7 @@ public class CodecWorkerTests
     }
 
     [Fact]
-    public void W5_Encode_PlainAndEncrypted()
+    public void Encode_PlainAndEncrypted()
     {
         using var worker = Started();
         Assert.Equal("E_KEY_MISSING", Worker.Code(worker.Send("encode", Encode("encrypted"))));
@@ -144,7 +144,7 @@ public class CodecWorkerTests
     }
 
     [Fact]
-    public void W6_DecodeSignedPlain_VerifiesTheServersEvent()
+    public void DecodeSignedPlain_VerifiesTheServersEvent()
     {
         using var worker = Started();
         worker.Send("put_signing_keys", Signers(Signer("12", Sign.Point)));
@@ -156,7 +156,7 @@ public class CodecWorkerTests
     }
 
     [Fact]
-    public void W6_DecodeSignedPlain_RefusesWhatDoesNotVerify()
+    public void DecodeSignedPlain_RefusesWhatDoesNotVerify()
     {
         using var worker = Started();
         var unknownSigner = Merged(worker);
@@ -173,7 +173,7 @@ public class CodecWorkerTests
     }
 
     [Fact]
-    public void W7_CloseAndShutdown_EndSessionsAndTheLoop()
+    public void CloseAndShutdown_EndSessionsAndTheLoop()
     {
         using var worker = new Worker();
         worker.Send("init", Init(), epoch: 2);
@@ -187,7 +187,7 @@ public class CodecWorkerTests
     }
 
     [Fact]
-    public void W8_BadLines_AreAnsweredAndTheLoopGoesOn()
+    public void BadLines_AreAnsweredAndTheLoopGoesOn()
     {
         using var worker = Started();
         Assert.Equal("E_INPUT", Worker.Code(worker.Line("not json")));

@@ -27,15 +27,15 @@ public class CoreSystemClassifierTests
     const string Failed = "{\"classified\":false,\"reason\":\"decode_failed\"}";
 
     [Fact]
-    public void C1_BodilessSystemEvent_IsClassified() =>
+    public void BodilessSystemEvent_IsClassified() =>
         Assert.Equal((0, "{\"classified\":true,\"kind\":\"system_no_body\"}"), Classify(Request(SystemEvent())));
 
     [Fact]
-    public void C2_ForeignOuterConversation_IsScope() =>
+    public void ForeignOuterConversation_IsScope() =>
         Assert.Equal(Scope, Classify(Request(SystemEvent(conversation: "12-56"))).Output);
 
     [Fact]
-    public void C3_TextEventOrOtherBinding_IsNotSystemOrUnbound()
+    public void TextEventOrOtherBinding_IsNotSystemOrUnbound()
     {
         var text = Programs.Encrypted(Key, "m1", "34", "12-34", 3, Programs.Fields(Programs.Str(1, "hi")), system: false);
         Assert.Equal(Unbound, Classify(Request(text)).Output);
@@ -45,7 +45,7 @@ public class CoreSystemClassifierTests
     }
 
     [Fact]
-    public void C4_BadInput_IsDecodeFailed_AndAWrongArgumentCountExits2()
+    public void BadInput_IsDecodeFailed_AndAWrongArgumentCountExits2()
     {
         Assert.Equal(Failed, Classify("{\"conversationId\":\"12-34\"}").Output);
         Assert.Equal(Failed, Classify(Request(SystemEvent(), key: new byte[16])).Output);

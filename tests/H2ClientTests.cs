@@ -61,7 +61,7 @@ public sealed class BrowserFixture : IAsyncLifetime
 public class H2ClientTests(BrowserFixture host) : IClassFixture<BrowserFixture>
 {
     [Fact]
-    public async Task H1_ReadsTheInterceptedRequest()
+    public async Task ReadsTheInterceptedRequest()
     {
         H2Request? seen = null;
         await host.Open("page", async request => { seen = request.ToH2Request(); await request.ContinueAsync(); });
@@ -70,14 +70,14 @@ public class H2ClientTests(BrowserFixture host) : IClassFixture<BrowserFixture>
     }
 
     [Fact]
-    public async Task H2_AbortedRequest_FailsToLoad()
+    public async Task AbortedRequest_FailsToLoad()
     {
         var failure = await Assert.ThrowsAsync<NavigationException>(() => host.Open("page", request => request.AbortAsync()));
         Assert.Contains("net::ERR_FAILED", failure.Message);
     }
 
     [Fact]
-    public async Task H3_ContinueWithOverrides_ReachesTheServer_AndUnknownMethodsGoAsGet()
+    public async Task ContinueWithOverrides_ReachesTheServer_AndUnknownMethodsGoAsGet()
     {
         await host.Open("page", request => request.ContinueAsync(new ContinueRequestOverrides {
             Url = host.Root + "echo", Method = "post", PostData = "a=1",
@@ -88,7 +88,7 @@ public class H2ClientTests(BrowserFixture host) : IClassFixture<BrowserFixture>
     }
 
     [Fact]
-    public async Task H4_Respond_SendsBytesAsTheyAre_AndTextAsPlain()
+    public async Task Respond_SendsBytesAsTheyAre_AndTextAsPlain()
     {
         var bytes = await host.Open("page", request => request.RespondAsync(new ResponseData { ContentType = "image/png", BodyBytes = [0, 255, 128, 65] }));
         Assert.Equal(new byte[] { 0, 255, 128, 65 }, await bytes.BufferAsync());
@@ -98,7 +98,7 @@ public class H2ClientTests(BrowserFixture host) : IClassFixture<BrowserFixture>
     }
 
     [Fact]
-    public async Task H5_ReadsTheResponse_AndParsesItsCookie()
+    public async Task ReadsTheResponse_AndParsesItsCookie()
     {
         var response = await host.Open("cookie");
         Assert.True(response.Ok && response.IsCompleted && !response.FromCache && !response.FromServiceWorker);
@@ -108,7 +108,7 @@ public class H2ClientTests(BrowserFixture host) : IClassFixture<BrowserFixture>
     }
 
     [Fact]
-    public async Task H6_ReadsTheBodyOnce_AndJsonDefaultsOnText()
+    public async Task ReadsTheBodyOnce_AndJsonDefaultsOnText()
     {
         var json = await host.Open("json");
         Assert.Equal("", json.Content);
@@ -120,7 +120,7 @@ public class H2ClientTests(BrowserFixture host) : IClassFixture<BrowserFixture>
     }
 
     [Fact]
-    public async Task H7_ToH2Response_HoldsHeaderListsAndBody()
+    public async Task ToH2Response_HoldsHeaderListsAndBody()
     {
         var model = await (await host.Open("cookie")).ToH2ResponseAsync();
         var json = JsonSerializer.Serialize(model);
@@ -129,7 +129,7 @@ public class H2ClientTests(BrowserFixture host) : IClassFixture<BrowserFixture>
     }
 
     [Fact]
-    public void H8_BrowserType_RoundTripsAsItsDescription_AndRefusesUnknownNames()
+    public void BrowserType_RoundTripsAsItsDescription_AndRefusesUnknownNames()
     {
         Assert.Equal("\"safari_ios_18_5\"", JsonSerializer.Serialize(BrowserType.SafariIos185));
         Assert.Equal(BrowserType.Chrome133Psk, JsonSerializer.Deserialize<BrowserType>("\"chrome_133_PSK\""));
